@@ -1,0 +1,46 @@
+using System.Reflection;
+using ValriLor;
+using Xunit;
+
+namespace ValriLor.Tests
+{
+    // Engine.Parse: every fix's output passes through it before a card shows it.
+    public class EngineParseTests
+    {
+        private static RunResult Parse(string raw) =>
+            (RunResult)typeof(Engine).GetMethod("Parse", BindingFlags.NonPublic | BindingFlags.Static)!
+                .Invoke(null, new object[] { raw })!;
+
+        [Fact]
+        public void StatusIsTakenAndItsLineHidden()
+        {
+            var r = Parse("שורה א\nלפני @@STATUS:BLOCKED@@ אחרי\nשורה ב\n");
+            Assert.Equal("BLOCKED", r.Status);
+            Assert.Equal("שורה א\nשורה ב", r.Text);
+        }
+
+        [Fact]
+        public void NoMarkerMeansOk()
+        {
+            var r = Parse("נמחקו 3 קבצים");
+            Assert.Equal("OK", r.Status);
+            Assert.Equal("נמחקו 3 קבצים", r.Text);
+        }
+
+        [Fact]
+        public void LastMarkerWins()
+        {
+            Assert.Equal("ELEVATE", Parse("@@STATUS:NOOP@@\nטקסט\n@@STATUS:ELEVATE@@").Status);
+        }
+
+        [Fact]
+        public void CrlfParsesLikeLf()
+        {
+            var crlf = Parse("א\r\nב\r\n@@STATUS:FAIL@@\r\n");
+            var lf = Parse("א\nב\n@@STATUS:FAIL@@\n");
+            Assert.Equal(lf.Status, crlf.Status);
+            Assert.Equal(lf.Text, crlf.Text);
+            Assert.DoesNotContain("\r", crlf.Text);
+        }
+    }
+}
