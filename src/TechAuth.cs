@@ -39,9 +39,17 @@ internal static class TechAuth
     private static Record? Load()
     {
         var r = LoadEmbedded();
-        // Only a record that passes IsReal counts. A missing resource, unparsable JSON or
-        // {"set":false} all give null, so HasPassword is false and Verify always fails.
+        // The embedded record wins when it is real; else the one --setpass wrote to DataFile.
+        // Only a record that passes IsReal counts. A missing resource or file, unparsable JSON
+        // or {"set":false} all give null, so HasPassword is false and Verify always fails.
+        if (!IsReal(r)) r = LoadDataFile();
         return IsReal(r) ? r : null;
+    }
+
+    private static Record? LoadDataFile()
+    {
+        try { return JsonSerializer.Deserialize<Record>(File.ReadAllText(DataFile)); }
+        catch { return null; }
     }
 
     private static Record? LoadEmbedded()
