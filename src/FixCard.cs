@@ -208,6 +208,19 @@ namespace ValriLor
                 return;
             }
 
+            // תוכנות מוקפאות: סוגרים את התוכנות שנבחרו ונבדקו, בסשן של המנהל עצמו.
+            if (_spec.IsFrozen)
+            {
+                string pids = SelectedPids();
+                SetBusy(true, "מבצע...");
+                var fr = await Task.Run(() => Engine.Run("run", "frozen", _selfUser, _mode, pids));
+                ShowOutput(fr.Text);
+                ActionRow.Visibility = Visibility.Collapsed;
+                SetBusy(false, null);
+                LoadApps();
+                return;
+            }
+
             var users = _getUsers();
             if (users.Count == 0) return;
             if (!Confirm($"לבצע '{_spec.Title}' עבור {users.Count} משתמשים נבחרים?")) return;
