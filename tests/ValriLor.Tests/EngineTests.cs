@@ -1,11 +1,12 @@
+using System.IO;
 using System.Reflection;
 using ValriLor;
 using Xunit;
 
 namespace ValriLor.Tests
 {
-    // Engine.Parse: every fix's output passes through it before a card shows it.
-    public class EngineParseTests
+    // Engine: the embedded fix script, and Parse, which every fix's output passes through.
+    public class EngineTests
     {
         private static RunResult Parse(string raw) =>
             (RunResult)typeof(Engine).GetMethod("Parse", BindingFlags.NonPublic | BindingFlags.Static)!
@@ -41,6 +42,16 @@ namespace ValriLor.Tests
             Assert.Equal(lf.Status, crlf.Status);
             Assert.Equal(lf.Text, crlf.Text);
             Assert.DoesNotContain("\r", crlf.Text);
+        }
+
+        [Fact]
+        public void EngineScriptIsEmbeddedAndExtractedWithItsBom()
+        {
+            var path = (string)typeof(Engine).GetMethod("EnginePath", BindingFlags.NonPublic | BindingFlags.Static)!
+                .Invoke(null, null)!;
+            var bytes = File.ReadAllBytes(path);
+            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes[..3]);
+            Assert.Contains("@@STATUS:", File.ReadAllText(path));
         }
     }
 }
