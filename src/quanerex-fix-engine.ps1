@@ -90,6 +90,12 @@ function Get-MB($p) { try { [int][math]::Floor($p.WorkingSet64 / 1MB) } catch { 
 
 function Get-Responding($p) { try { $p.Refresh(); [bool]$p.Responding } catch { $true } }
 
+# One preview line: name (detail) · memory · whether it responds.
+function Get-ProcLine([string]$name, [string]$detail, $p) {
+    $resp = 'מגיב'; if (-not (Get-Responding $p)) { $resp = 'לא מגיב' }
+    '• {0} ({1}) · {2} MB · {3}' -f $name, $detail, (Get-MB $p), $resp
+}
+
 # Asks each program to close, waits up to five seconds, then ends what is left.
 # Returns the processes that are still running after that.
 function Close-Procs($procs) {
@@ -142,7 +148,7 @@ function Invoke-Chrome($t, [bool]$apply) {
             $path = Join-Path $pr.FullName $rel
             if (Test-Path -LiteralPath $path) {
                 $bytes = Get-Bytes $path
-                $found += New-Object PSObject -Property @{ Profile = $pr.Name; Path = $path; Bytes = $bytes }
+                $found += New-Object PSObject -Property @{ Path = $path; Bytes = $bytes }
                 $total += $bytes
             }
         }
@@ -362,8 +368,7 @@ function Invoke-CloseAll($t, [string[]]$names, [bool]$apply) {
     if (-not $apply) {
         Say ('ייסגרו {0} תהליכים של {1}:' -f $procs.Count, $t.Short)
         foreach ($p in $procs) {
-            $resp = 'מגיב'; if (-not (Get-Responding $p)) { $resp = 'לא מגיב' }
-            Say ('• {0} ({1}) · {2} MB · {3}' -f $p.ProcessName, $p.Id, (Get-MB $p), $resp)
+            Say (Get-ProcLine $p.ProcessName $p.Id $p)
         }
         Finish 'OK'
     }
@@ -402,8 +407,7 @@ function Invoke-Frozen($t, [bool]$apply) {
         $nm = $p.MainWindowTitle
         if (-not $nm) { $nm = $p.ProcessName }
         if (-not $apply) {
-            $resp = 'מגיב'; if (-not (Get-Responding $p)) { $resp = 'לא מגיב' }
-            Say ('• {0} ({1}) · {2} MB · {3}' -f $nm, $p.ProcessName, (Get-MB $p), $resp)
+            Say (Get-ProcLine $nm $p.ProcessName $p)
             continue
         }
         # Ask it to close and wait about three seconds, as AppList.CloseSelected does.
