@@ -181,7 +181,7 @@ namespace ValriLor
                 {
                     // Kills by PID, which takes down every window of that process, not only the
                     // selected one.
-                    try { Process.GetProcessById(it.Pid).Kill(); killed++; sb.AppendLine("• נסגר בכוח (לא הגיב): " + nm); }
+                    try { Process.GetProcessById(it.Pid).Kill(); closed++; killed++; sb.AppendLine("• נסגר בכוח (לא הגיב): " + nm); }
                     catch { sb.AppendLine("• " + nm + " — לא הצלחתי לסגור"); }
                     continue;
                 }
@@ -192,8 +192,8 @@ namespace ValriLor
                 pending++; sb.AppendLine("• " + nm + " — נשלחה בקשת סגירה (ממתין שתאשר שמירה בתוכנה עצמה)");
             }
             var head = new StringBuilder();
-            // Counts only windows gone within the wait. Forced kills are reported separately in
-            // the next lines.
+            // Counts windows gone within the wait and forced kills; the next line says how many of
+            // them were forced.
             string cl = closed == 1 ? "תוכנה אחת" : closed + " תוכנות";
             string cv = closed == 1 ? "נסגרה" : "נסגרו";
             head.AppendLine($"{cv} {cl} של {Environment.UserName} בלבד. לא נגענו במשתמשים אחרים.");
@@ -338,7 +338,7 @@ namespace ValriLor
         [DllImport("user32.dll")] private static extern bool IsHungAppWindow(IntPtr h);
         [DllImport("user32.dll")] private static extern bool IsWindow(IntPtr h);
 
-        [DllImport("wtsapi32.dll")] private static extern bool WTSEnumerateSessions(IntPtr server, int reserved, int ver, out IntPtr ppSessionInfo, out int count);
+        [DllImport("wtsapi32.dll", CharSet = CharSet.Unicode)] private static extern bool WTSEnumerateSessions(IntPtr server, int reserved, int ver, out IntPtr ppSessionInfo, out int count);
         [DllImport("wtsapi32.dll", CharSet = CharSet.Unicode)] private static extern bool WTSQuerySessionInformation(IntPtr server, int sessionId, int infoClass, out IntPtr ppBuffer, out int bytes);
         [DllImport("wtsapi32.dll")] private static extern void WTSFreeMemory(IntPtr p);
     }

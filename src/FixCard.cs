@@ -23,6 +23,7 @@ namespace ValriLor
 
         // ── מרכז שליטה בתוכנות זמינות ──
         private DispatcherTimer _appsTimer;
+        private Window _hostWindow;
         private bool _needsElevation;
         private const string Brand_AppName = "G-Team Helper";
         private readonly string _selfUser = Environment.UserName;
@@ -86,16 +87,16 @@ namespace ValriLor
                 {
                     LoadApps();
                     _appsTimer.Start();
-                    var w = Window.GetWindow(this);
-                    if (w != null) w.Activated += OnWindowActivated;
+                    _hostWindow = Window.GetWindow(this);
+                    if (_hostWindow != null) _hostWindow.Activated += OnWindowActivated;
                 };
                 Unloaded += (s, e) =>
                 {
                     // Stopping the timer and detaching stops polling after unload and keeps a
-                    // reload from subscribing twice.
+                    // reload from subscribing twice. The window is the one kept on Loaded, since
+                    // Window.GetWindow returns null once the card is out of the tree.
                     _appsTimer?.Stop();
-                    var w = Window.GetWindow(this);
-                    if (w != null) w.Activated -= OnWindowActivated;
+                    if (_hostWindow != null) _hostWindow.Activated -= OnWindowActivated;
                 };
             }
 

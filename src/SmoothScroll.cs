@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
@@ -14,6 +15,7 @@ namespace ValriLor
         private readonly ScrollViewer _sv;
         private double _target;
         private bool _animating;
+        private readonly List<ScrollViewer> _chained = new List<ScrollViewer>();
 
         // 72 פיקסלים לכל שנת גלגלת; משך האנימציה במילישניות.
         private const double PerNotch = 72;
@@ -41,6 +43,9 @@ namespace ValriLor
             // תופסים את הגלגלת ומחליפים בגלילה מונפשת.
             sv.PreviewMouseWheel += (s, e) =>
             {
+                // Over a chained inner viewer the wheel goes on to it; its own handler passes it
+                // back here at its edges.
+                if (_chained.Exists(i => i.IsMouseOver)) return;
                 ByDelta(e.Delta);
                 // The wheel is consumed even when ByDelta returns early, so it never reaches
                 // default scrolling.
@@ -82,6 +87,7 @@ namespace ValriLor
         public void ChainFrom(ScrollViewer inner)
         {
             if (inner == null) return;
+            _chained.Add(inner);
             inner.PreviewMouseWheel += (s, e) =>
             {
                 bool noScroll = inner.ScrollableHeight <= 0;

@@ -89,7 +89,7 @@ namespace ValriLor
                 _users.Clear();
                 foreach (var u in list) { u.Selected = sel.Contains(u.Sid); _users.Add(u); }
             }
-            catch { }
+            catch (System.Exception ex) { App.Warn("לא הצלחתי לטעון את רשימת המשתמשים: " + ex.Message); }
         }
 
         // shot hook
