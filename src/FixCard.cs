@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using ValriLor;
 
 namespace ValriLor
 {
@@ -25,7 +24,6 @@ namespace ValriLor
         private DispatcherTimer _appsTimer;
         private Window _hostWindow;
         private bool _needsElevation;
-        private const string Brand_AppName = "G-Team Helper";
         private readonly string _selfUser = Environment.UserName;
         private readonly System.Collections.ObjectModel.ObservableCollection<AppItem> _apps = new();
 
@@ -414,7 +412,7 @@ namespace ValriLor
         }
 
         private void Warn(string msg) =>
-            MessageBox.Show(msg, Brand_AppName, MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, MessageBoxOptions.RtlReading);
+            MessageBox.Show(msg, App.AppName, MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, MessageBoxOptions.RtlReading);
     }
 
     static class IconHelper
