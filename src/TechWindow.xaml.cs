@@ -11,7 +11,6 @@ namespace ValriLor
     public partial class TechWindow : Window
     {
         private FixCard? _firstCard;   // screenshot shows its preview
-        private FixCard? _frozenCard;  // the frozen-apps card
         public ScrollViewer TheScroller => Scroller;
         private readonly List<FixCard> _cards = new();
         private readonly ObservableCollection<UserItem> _users = new();
@@ -69,8 +68,6 @@ namespace ValriLor
             var card = new FixCard(spec, "tech", getUsers);
             // ??= keeps only the first card added, which is the printer card.
             _firstCard ??= card;
-            // Only the IsFrozen spec is stored here; a second such spec would replace it.
-            if (spec.IsFrozen) _frozenCard = card;
             _cards.Add(card);
             CardsPanel.Children.Add(card);
         }
