@@ -343,7 +343,7 @@ namespace ValriLor
                 else label = args[i];
             }
 
-            Window w = tech ? (Window)new TechWindow() : new ClientWindow();
+            Window w = tech ? new TechWindow() : new ClientWindow();
             w.WindowStartupLocation = WindowStartupLocation.Manual;
             w.Left = 60; w.Top = 20; w.Width = 760; w.Height = 840;
             w.Show();
