@@ -266,6 +266,9 @@ $MachineAddins = @(
     'HKLM:\SOFTWARE\Microsoft\Office\Outlook\Addins',
     'HKLM:\SOFTWARE\WOW6432Node\Microsoft\Office\Outlook\Addins'
 )
+# Under the user's hive: each add-in's LoadBehavior, and the policy that locks it off.
+$UserAddins = 'Software\Microsoft\Office\Outlook\Addins'
+$AddinPolicy = 'Software\Policies\Microsoft\Office\16.0\Outlook\Resiliency\AddinList'
 
 # The user's registry: HKEY_USERS\<SID> while they are signed in, else their NTUSER.DAT loaded
 # under a temporary name. Returns that name, to unload, or $null.
@@ -291,15 +294,15 @@ function Close-UserHive([string]$name) {
 
 function Get-AdobeAddins($t) {
     $ids = @()
-    foreach ($root in ($MachineAddins + @("$($t.Hive)\Software\Microsoft\Office\Outlook\Addins"))) {
+    foreach ($root in ($MachineAddins + @("$($t.Hive)\$UserAddins"))) {
         foreach ($k in @(Get-ChildItem -LiteralPath $root -ErrorAction SilentlyContinue)) {
             $id = $k.PSChildName
             if (($id -match '^(PDFM|Adobe|Acro)' -or [string]$k.GetValue('FriendlyName') -match 'Adobe') -and $ids -notcontains $id) { $ids += $id }
         }
     }
     foreach ($id in $ids) {
-        $lb = (Get-ItemProperty -LiteralPath "$($t.Hive)\Software\Microsoft\Office\Outlook\Addins\$id" -Name LoadBehavior -ErrorAction SilentlyContinue).LoadBehavior
-        $lock = (Get-ItemProperty -LiteralPath "$($t.Hive)\Software\Policies\Microsoft\Office\16.0\Outlook\Resiliency\AddinList" -Name $id -ErrorAction SilentlyContinue).$id
+        $lb = (Get-ItemProperty -LiteralPath "$($t.Hive)\$UserAddins\$id" -Name LoadBehavior -ErrorAction SilentlyContinue).LoadBehavior
+        $lock = (Get-ItemProperty -LiteralPath "$($t.Hive)\$AddinPolicy" -Name $id -ErrorAction SilentlyContinue).$id
         New-Object PSObject -Property @{ Id = $id; Off = ($lb -eq 0); Locked = ($lock -eq '0') }
     }
 }
@@ -342,9 +345,9 @@ function Set-AdobeOff($t, $addins) {
             return 'BLOCKED'
         }
     }
-    $policy = "$($t.Hive)\Software\Policies\Microsoft\Office\16.0\Outlook\Resiliency\AddinList"
+    $policy = "$($t.Hive)\$AddinPolicy"
     foreach ($a in $addins) {
-        Set-RegValue "$($t.Hive)\Software\Microsoft\Office\Outlook\Addins\$($a.Id)" 'LoadBehavior' 0 'DWord'
+        Set-RegValue "$($t.Hive)\$UserAddins\$($a.Id)" 'LoadBehavior' 0 'DWord'
         Say ('• כובה: {0}' -f $a.Id)
     }
     $unlocked = @($addins | Where-Object { -not $_.Locked })
